@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -46,6 +47,18 @@ namespace DalleRa.Installer.Tests {
             return form;
         }
 
+        // Puts stubs/ first on PATH and a script in the place of the installed dallera.exe (the
+        // wizard ships none); the script leaves the returned file when it runs.
+        private string PlaceMarkingExe() {
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            string mark = Path.Combine(root, "launched");
+            string exe = Path.Combine(installDir, "dallera.exe");
+            File.WriteAllText(exe, "#!/bin/sh\ntouch '" + mark + "'\n");
+            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            return mark;
+        }
+
         [Fact]
         public void InstallNowRunsTheProgressAndWritesBothScripts() {
             SetupWizardForm form = new SetupWizardForm();
@@ -83,6 +96,28 @@ namespace DalleRa.Installer.Tests {
 
             Assert.True(File.Exists(Path.Combine(installDir, "dallera.bat")));
             form.Close();
+        }
+
+        [Fact]
+        public void LaunchAppRunsTheInstalledExeThroughCmdAndCloses() {
+            SetupWizardForm form = Install(new SetupWizardForm());
+            string mark = PlaceMarkingExe();
+            FindButton(form, "Launch App 🚀").PerformClick();
+
+            Assert.True(form.IsDisposed);
+            PumpUntil(() => File.Exists(mark), 15);
+            Assert.True(File.Exists(mark));
+        }
+
+        [Fact]
+        public void CloseAfterInstallClosesAndLaunchesNothing() {
+            SetupWizardForm form = Install(new SetupWizardForm());
+            string mark = PlaceMarkingExe();
+            FindButton(form, "Close").PerformClick();
+
+            Assert.True(form.IsDisposed);
+            PumpUntil(() => File.Exists(mark), 2);
+            Assert.False(File.Exists(mark));
         }
     }
 }
