@@ -135,8 +135,7 @@ namespace DalleRa.Installer {
             if (appId == "cli") {
                 try {
                     // /K keeps the console open after the exe exits, so its output stays visible.
-                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/K \"" + Path.Combine(targetInstallPath, "dallera.exe") + "\"");
-                    System.Diagnostics.Process.Start(psi);
+                    Process.Start("cmd.exe", "/K \"" + Path.Combine(targetInstallPath, "dallera.exe") + "\"");
                 } catch {}
             } else {
                 LaunchDedicatedAppWindow(appName, appUrl, installSubdir + "_Profile");
